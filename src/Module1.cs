@@ -769,14 +769,31 @@ internal partial class Module1
 
     internal static unsafe int TryLoadFullPath(CDotNetLoader* loader, sbyte* pszFullPath)
     {
-        // Always returns 0 and does not load anything.
-        return 0;
+        // A missing file or a file that is no assembly gives 0.
+        try
+        {
+            SetAssemblyTarget((ValueWrapperD*)loader, Assembly.LoadFrom(ReadAnsiString(pszFullPath)));
+            return 1;
+        }
+        catch (IOException)
+        {
+            return 0;
+        }
+        catch (BadImageFormatException)
+        {
+            return 0;
+        }
     }
 
     internal static unsafe IDotNetAssembly* LoadAssemblyByFileName(CDotNetLoader* loader, sbyte* pszFileName)
     {
-        // Always returns null, so no assembly is loaded by file name here.
-        return null;
+        if (TryLoadFullPath(loader, pszFileName) == 0)
+        {
+            return null;
+        }
+        CDotNetAssembly* ptr = (CDotNetAssembly*)@new(8uL);
+        SetAssemblyTarget(AllocAssemblyHandle((ValueWrapperD*)ptr), GetLoadedAssembly((ValueWrapperD*)loader));
+        return (IDotNetAssembly*)ptr;
     }
 
     internal static unsafe ValueWrapperK* AllocTypeHandle(ValueWrapperK* handle, Type pType)
