@@ -1,4 +1,4 @@
-// The host's part: what the host's virtual machine does with the module, one step per job, on
+// The host's part: what the host's virtual machine does with the module, one step per task, on
 // values that it makes. Every native object comes from the module's own calls.
 using System;
 using System.Collections.Generic;
