@@ -60,16 +60,16 @@ internal static unsafe class Host
 
         CDotNetLoader* loader = Module1.ConstructDotNetLoader((CDotNetLoader*)@new(8uL));
         CDotNetAssembly* assembly = (CDotNetAssembly*)Module1.LoadAssemblyByFileName(loader, Ansi(typeof(Host).Assembly.Location));
-        Console.WriteLine("load Example.dll: " + Module1.GetAssemblyTarget((ValueWrapperD*)assembly).GetName().Name + "; load Missing.dll: " + (Module1.LoadAssemblyByFileName(loader, Ansi("Missing.dll")) == null ? "null" : "loaded"));
+        Console.WriteLine("load Example.dll: " + Module1.GetAssemblyTarget((AssemblyHandle*)assembly).GetName().Name + "; load Missing.dll: " + (Module1.LoadAssemblyByFileName(loader, Ansi("Missing.dll")) == null ? "null" : "loaded"));
 
         CDotNetType* type = Module1.CreateDotNetType(assembly, Ansi("Greeter"));
-        Console.WriteLine("type Greeter: " + Module1.GetTypeTarget((ValueWrapperK*)type) + "; HasTypeName(Nobody): " + Module1.HasTypeName(assembly, Ansi("Nobody")));
+        Console.WriteLine("type Greeter: " + Module1.GetTypeTarget((TypeHandle*)type) + "; HasTypeName(Nobody): " + Module1.HasTypeName(assembly, Ansi("Nobody")));
 
         List<string> names = new List<string>();
         for (int i = 0; i < Module1.GetTypeMethodCount(type); i++)
         {
             CDotNetMethod* method = (CDotNetMethod*)Module1.GetMethodAt(type, i);
-            names.Add(Module1.GetMethodTarget((ValueWrapperG*)method).ToString());
+            names.Add(Module1.GetMethodTarget((MethodHandle*)method).ToString());
             Module1.ReleaseMethod(method);
         }
         Console.WriteLine("methods: " + string.Join(", ", names));
@@ -106,7 +106,7 @@ internal static unsafe class Host
         Console.WriteLine("date: code " + eType + " " + ((DateTime)Module1.ReadDateTime((CDateTime*)value)).ToString("yyyy-MM-dd HH:mm:ss.fff"));
         eType = Module1.ConvertObjectToVariant(ada, &vm, &error, &value, &bSpecial);
         CDotNetInstance* first = (CDotNetInstance*)value;
-        Console.WriteLine("object: code " + eType + " special " + bSpecial + " " + Module1.GetInstanceTarget((ValueWrapperC*)first));
+        Console.WriteLine("object: code " + eType + " special " + bSpecial + " " + Module1.GetInstanceTarget((InstanceHandle*)first));
 
         Module1.ConvertObjectToVariant(new Greeter("Ada", 36), &vm, &error, &value, &bSpecial);
         CDotNetInstance* same = (CDotNetInstance*)value;
@@ -116,7 +116,7 @@ internal static unsafe class Host
 
         CDotNetFinder* finder = Module1.ConstructDotNetFinder((CDotNetFinder*)@new(8uL));
         Module1.AddSearchDirectory(finder, Ansi("plugins"));
-        Console.WriteLine("search directories: " + string.Join(", ", (List<string>)Module1.GetInstanceTarget((ValueWrapperC*)finder)));
+        Console.WriteLine("search directories: " + string.Join(", ", (List<string>)Module1.GetInstanceTarget((InstanceHandle*)finder)));
 
         Module1.DestroyInstance(first, 0u);
         Console.WriteLine("released: instance slot " + *(long*)first + " after DestroyInstance without delete");

@@ -86,31 +86,31 @@ internal partial class Module1
 
     internal static unsafe CDotNetLoader* ConstructDotNetLoader(CDotNetLoader* loader)
     {
-        AllocAssemblyHandle((ValueWrapperD*)loader);
+        AllocAssemblyHandle((AssemblyHandle*)loader);
         return loader;
     }
 
     internal static unsafe CDotNetFinder* ConstructDotNetFinder(CDotNetFinder* finder)
     {
-        SetInstanceTarget(AllocInstanceHandle((ValueWrapperC*)finder), new List<string>());
+        SetInstanceTarget(AllocInstanceHandle((InstanceHandle*)finder), new List<string>());
         return finder;
     }
 
     internal static unsafe CDotNetType* ConstructDotNetType(CDotNetType* dotNetType, Type pType)
     {
-        AllocTypeHandle((ValueWrapperK*)dotNetType, pType);
+        AllocTypeHandle((TypeHandle*)dotNetType, pType);
         return dotNetType;
     }
 
     internal static unsafe CDotNetMethod* ConstructDotNetMethod(CDotNetMethod* method, MethodInfo pMethodInfo)
     {
-        SetMethodTarget(AllocMethodHandle((ValueWrapperG*)method), pMethodInfo);
+        SetMethodTarget(AllocMethodHandle((MethodHandle*)method), pMethodInfo);
         return method;
     }
 
     internal static unsafe Type FindPublicType(CDotNetAssembly* assembly, sbyte* pszTypeName)
     {
-        Type type = GetAssemblyTarget((ValueWrapperD*)assembly).GetType(ReadAnsiString(pszTypeName));
+        Type type = GetAssemblyTarget((AssemblyHandle*)assembly).GetType(ReadAnsiString(pszTypeName));
         if (type == null || !type.IsVisible)
         {
             return null;
@@ -120,12 +120,12 @@ internal partial class Module1
 
     internal static unsafe MethodInfo[] GetMethodCache(CDotNetType* dotNetType)
     {
-        return GetTypeTarget((ValueWrapperK*)dotNetType).GetMethods();
+        return GetTypeTarget((TypeHandle*)dotNetType).GetMethods();
     }
 
     internal static unsafe int CompareDotNetInstances(IDotNetInstance* piObj1, IDotNetInstance* piObj2)
     {
-        if (object.Equals(GetInstanceTarget((ValueWrapperC*)piObj1), GetInstanceTarget((ValueWrapperC*)piObj2)))
+        if (object.Equals(GetInstanceTarget((InstanceHandle*)piObj1), GetInstanceTarget((InstanceHandle*)piObj2)))
         {
             return 1;
         }
@@ -134,7 +134,7 @@ internal partial class Module1
 
     internal static unsafe void AddDirectory(CDotNetFinder* finder, string path, bool bSubDirectories, bool bAtEnd)
     {
-        List<string> directories = (List<string>)GetInstanceTarget((ValueWrapperC*)finder);
+        List<string> directories = (List<string>)GetInstanceTarget((InstanceHandle*)finder);
         List<string> added = new List<string>();
         added.Add(Path.GetFullPath(path));
         if (bSubDirectories)
@@ -146,46 +146,46 @@ internal partial class Module1
 
     internal static unsafe void DestructAssembly(CDotNetAssembly* assembly)
     {
-        FreeAssemblyHandle((ValueWrapperD*)assembly);
+        FreeAssemblyHandle((AssemblyHandle*)assembly);
     }
 
     internal static unsafe void DestructAssemblyInfo(CDotNetFinder.CAssemblyInfo* info)
     {
-        FreeAssemblyHandle((ValueWrapperD*)info);
+        FreeAssemblyHandle((AssemblyHandle*)info);
     }
 
     internal static unsafe void DestructConstructor(CDotNetConstructor* constructor)
     {
-        FreeConstructorHandle((ValueWrapperE*)constructor);
+        FreeConstructorHandle((ConstructorHandle*)constructor);
     }
 
     internal static unsafe void DestructField(CDotNetField* field)
     {
-        FreeFieldHandle((ValueWrapperF*)field);
+        FreeFieldHandle((FieldHandle*)field);
     }
 
     internal static unsafe void DestructInstance(CDotNetInstance* instance)
     {
-        FreeInstanceHandle((ValueWrapperC*)instance);
+        FreeInstanceHandle((InstanceHandle*)instance);
     }
 
     internal static unsafe void DestructMethod(CDotNetMethod* method)
     {
-        FreeMethodHandle((ValueWrapperG*)method);
+        FreeMethodHandle((MethodHandle*)method);
     }
 
     internal static unsafe void DestructModule(CDotNetModule* module)
     {
-        FreeModuleHandle((ValueWrapperH*)module);
+        FreeModuleHandle((ModuleHandle*)module);
     }
 
     internal static unsafe void DestructParameter(CDotNetParameter* parameter)
     {
-        FreeParameterHandle((ValueWrapperI*)parameter);
+        FreeParameterHandle((ParameterHandle*)parameter);
     }
 
     internal static unsafe void DestructProperty(CDotNetProperty* property)
     {
-        FreePropertyHandle((ValueWrapperJ*)property);
+        FreePropertyHandle((PropertyHandle*)property);
     }
 }

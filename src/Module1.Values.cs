@@ -13,7 +13,7 @@ internal partial class Module1
             // the arguments' real types.
             if (pclPile[i].m_eType == 20)
             {
-                parameterTypes[i] = GetInstanceTarget((ValueWrapperC*)pclPile[i].m_nValue).GetType();
+                parameterTypes[i] = GetInstanceTarget((InstanceHandle*)pclPile[i].m_nValue).GetType();
             }
             else
             {
@@ -25,7 +25,7 @@ internal partial class Module1
 
     internal static unsafe ConstructorInfo FindConstructorForStack(CDotNetType* dotNetType, CSLevel* pclPile, int nNbParamPile, STOperationDotNet* pstOperation)
     {
-        return GetTypeTarget((ValueWrapperK*)dotNetType).GetConstructor(GetStackParameterTypes(dotNetType, pclPile, nNbParamPile, pstOperation));
+        return GetTypeTarget((TypeHandle*)dotNetType).GetConstructor(GetStackParameterTypes(dotNetType, pclPile, nNbParamPile, pstOperation));
     }
 
     internal static unsafe object[] ConvertStackParameters(CSLevel* pclPile, int nNbParamPile, ParameterInfo[] parameters, STOperationDotNet* pstOperation)
@@ -78,7 +78,7 @@ internal partial class Module1
                 value = (char)nValue;
                 break;
             case 20:
-                value = GetInstanceTarget((ValueWrapperC*)nValue);
+                value = GetInstanceTarget((InstanceHandle*)nValue);
                 break;
             case 24:
             case 25:
@@ -114,7 +114,7 @@ internal partial class Module1
 
     internal static unsafe MethodInfo FindMethodOnStack(CDotNetType* dotNetType, sbyte* pszNomMethode, Type[] parameterTypes, int nNbParamPile, STOperationDotNet* pstOperation)
     {
-        return GetTypeTarget((ValueWrapperK*)dotNetType).GetMethod(ReadAnsiString(pszNomMethode), parameterTypes);
+        return GetTypeTarget((TypeHandle*)dotNetType).GetMethod(ReadAnsiString(pszNomMethode), parameterTypes);
     }
 
     internal static unsafe MethodInfo FindMethodByObject(CDotNetType* dotNetType, object gcrObj, STMethodeDotNet* pstMethode, STOperationDotNet* pstOperation)
@@ -131,7 +131,7 @@ internal partial class Module1
     // where there is no such member or it is not an array.
     internal static unsafe Array GetArrayMember(CDotNetType* dotNetType, object gcrObj, sbyte* pszNom)
     {
-        Type type = GetTypeTarget((ValueWrapperK*)dotNetType);
+        Type type = GetTypeTarget((TypeHandle*)dotNetType);
         string name = ReadAnsiString(pszNom);
         BindingFlags flags = BindingFlags.Public | (gcrObj == null ? BindingFlags.Static : BindingFlags.Instance);
         FieldInfo field = type.GetField(name, flags);
@@ -242,7 +242,7 @@ internal partial class Module1
                     return 27;
                 }
                 CDotNetInstance* instance = (CDotNetInstance*)@new(8uL);
-                SetInstanceTarget(AllocInstanceHandle((ValueWrapperC*)instance), pObject);
+                SetInstanceTarget(AllocInstanceHandle((InstanceHandle*)instance), pObject);
                 *(long*)pVal = (long)instance;
                 *pbSpecial = 1;
                 return 20;

@@ -157,7 +157,7 @@ internal partial class Module1
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetHandleMessage((ValueWrapperA*)support, "The C++ module failed to load.\n");
+            SetHandleMessage((StringHandle*)support, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -182,7 +182,7 @@ internal partial class Module1
             }
             // The handle message was set to the load failure text before anything that can throw,
             // so the report always has a message.
-            ReportStartupFailure(GetHandleMessage((ValueWrapperA*)support), resumeAfter);
+            ReportStartupFailure(GetHandleMessage((StringHandle*)support), resumeAfter);
         }
         catch
         {
@@ -190,7 +190,7 @@ internal partial class Module1
             {
                 HandleExitFailure(support, null);
             }
-            ReportStartupFailure(GetHandleMessage((ValueWrapperA*)support), null);
+            ReportStartupFailure(GetHandleMessage((StringHandle*)support), null);
         }
     }
 
@@ -205,7 +205,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperA* SetHandleMessage(ValueWrapperA* handle, string NETMessage)
+    internal static unsafe StringHandle* SetHandleMessage(StringHandle* handle, string NETMessage)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -214,7 +214,7 @@ internal partial class Module1
         return handle;
     }
 
-    internal static unsafe string GetHandleMessage(ValueWrapperA* handle)
+    internal static unsafe string GetHandleMessage(StringHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -371,7 +371,7 @@ internal partial class Module1
         return pNetObject as Array;
     }
 
-    internal static unsafe object GetInstanceTarget(ValueWrapperC* handle)
+    internal static unsafe object GetInstanceTarget(InstanceHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -406,7 +406,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperB* AllocStreamHandle(ValueWrapperB* handle)
+    internal static unsafe StreamHandle* AllocStreamHandle(StreamHandle* handle)
     {
         // The handle is allocated with a null target so the slot is valid before any object is
         // attached. The Set methods replace the target later without allocating again.
@@ -416,7 +416,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void FreeStreamHandle(ValueWrapperB* handle)
+    internal static unsafe void FreeStreamHandle(StreamHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -425,7 +425,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperB* SetStreamTarget(ValueWrapperB* handle, Stream pStream)
+    internal static unsafe StreamHandle* SetStreamTarget(StreamHandle* handle, Stream pStream)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -433,7 +433,7 @@ internal partial class Module1
         return handle;
     }
 
-    internal static unsafe Stream GetStreamTarget(ValueWrapperB* handle)
+    internal static unsafe Stream GetStreamTarget(StreamHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -509,7 +509,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperD* AllocAssemblyHandle(ValueWrapperD* handle)
+    internal static unsafe AssemblyHandle* AllocAssemblyHandle(AssemblyHandle* handle)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)handle = intPtr.ToInt64();
@@ -517,7 +517,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void FreeAssemblyHandle(ValueWrapperD* handle)
+    internal static unsafe void FreeAssemblyHandle(AssemblyHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -526,7 +526,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperD* SetAssemblyTarget(ValueWrapperD* handle, Assembly pAssembly)
+    internal static unsafe AssemblyHandle* SetAssemblyTarget(AssemblyHandle* handle, Assembly pAssembly)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -534,14 +534,14 @@ internal partial class Module1
         return handle;
     }
 
-    internal static unsafe Assembly GetAssemblyTarget(ValueWrapperD* handle)
+    internal static unsafe Assembly GetAssemblyTarget(AssemblyHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
         return (Assembly)gCHandle.Target;
     }
 
-    internal static unsafe Assembly GetLoadedAssembly(ValueWrapperD* handle)
+    internal static unsafe Assembly GetLoadedAssembly(AssemblyHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -608,7 +608,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperE* AllocConstructorHandle(ValueWrapperE* handle)
+    internal static unsafe ConstructorHandle* AllocConstructorHandle(ConstructorHandle* handle)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)handle = intPtr.ToInt64();
@@ -616,7 +616,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void FreeConstructorHandle(ValueWrapperE* handle)
+    internal static unsafe void FreeConstructorHandle(ConstructorHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -625,7 +625,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperE* SetConstructorTarget(ValueWrapperE* handle, ConstructorInfo pConstructorInfo)
+    internal static unsafe ConstructorHandle* SetConstructorTarget(ConstructorHandle* handle, ConstructorInfo pConstructorInfo)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -633,7 +633,7 @@ internal partial class Module1
         return handle;
     }
 
-    internal static unsafe ConstructorInfo GetConstructorTarget(ValueWrapperE* handle)
+    internal static unsafe ConstructorInfo GetConstructorTarget(ConstructorHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -680,7 +680,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperF* AllocFieldHandle(ValueWrapperF* handle)
+    internal static unsafe FieldHandle* AllocFieldHandle(FieldHandle* handle)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)handle = intPtr.ToInt64();
@@ -688,7 +688,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void FreeFieldHandle(ValueWrapperF* handle)
+    internal static unsafe void FreeFieldHandle(FieldHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -697,7 +697,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperF* SetFieldTarget(ValueWrapperF* handle, FieldInfo pFieldInfo)
+    internal static unsafe FieldHandle* SetFieldTarget(FieldHandle* handle, FieldInfo pFieldInfo)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -705,7 +705,7 @@ internal partial class Module1
         return handle;
     }
 
-    internal static unsafe FieldInfo GetFieldTarget(ValueWrapperF* handle)
+    internal static unsafe FieldInfo GetFieldTarget(FieldHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -742,7 +742,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperC* AllocInstanceHandle(ValueWrapperC* handle)
+    internal static unsafe InstanceHandle* AllocInstanceHandle(InstanceHandle* handle)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)handle = intPtr.ToInt64();
@@ -750,7 +750,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void FreeInstanceHandle(ValueWrapperC* handle)
+    internal static unsafe void FreeInstanceHandle(InstanceHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -759,7 +759,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperC* SetInstanceTarget(ValueWrapperC* handle, object pObject)
+    internal static unsafe InstanceHandle* SetInstanceTarget(InstanceHandle* handle, object pObject)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -772,7 +772,7 @@ internal partial class Module1
         // A missing file or a file that is no assembly gives 0.
         try
         {
-            SetAssemblyTarget((ValueWrapperD*)loader, Assembly.LoadFrom(ReadAnsiString(pszFullPath)));
+            SetAssemblyTarget((AssemblyHandle*)loader, Assembly.LoadFrom(ReadAnsiString(pszFullPath)));
             return 1;
         }
         catch (IOException)
@@ -792,11 +792,11 @@ internal partial class Module1
             return null;
         }
         CDotNetAssembly* ptr = (CDotNetAssembly*)@new(8uL);
-        SetAssemblyTarget(AllocAssemblyHandle((ValueWrapperD*)ptr), GetLoadedAssembly((ValueWrapperD*)loader));
+        SetAssemblyTarget(AllocAssemblyHandle((AssemblyHandle*)ptr), GetLoadedAssembly((AssemblyHandle*)loader));
         return (IDotNetAssembly*)ptr;
     }
 
-    internal static unsafe ValueWrapperK* AllocTypeHandle(ValueWrapperK* handle, Type pType)
+    internal static unsafe TypeHandle* AllocTypeHandle(TypeHandle* handle, Type pType)
     {
         // The type is attached at allocation time, so this handle has a target from the start.
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(pType);
@@ -805,7 +805,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void FreeTypeHandle(ValueWrapperK* handle)
+    internal static unsafe void FreeTypeHandle(TypeHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -813,7 +813,7 @@ internal partial class Module1
         *(long*)handle = 0L;
     }
 
-    internal static unsafe Type GetTypeTarget(ValueWrapperK* handle)
+    internal static unsafe Type GetTypeTarget(TypeHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -839,7 +839,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperG* AllocMethodHandle(ValueWrapperG* handle)
+    internal static unsafe MethodHandle* AllocMethodHandle(MethodHandle* handle)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)handle = intPtr.ToInt64();
@@ -847,7 +847,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void FreeMethodHandle(ValueWrapperG* handle)
+    internal static unsafe void FreeMethodHandle(MethodHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -856,7 +856,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperG* SetMethodTarget(ValueWrapperG* handle, MethodInfo pMethodInfo)
+    internal static unsafe MethodHandle* SetMethodTarget(MethodHandle* handle, MethodInfo pMethodInfo)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -864,14 +864,14 @@ internal partial class Module1
         return handle;
     }
 
-    internal static unsafe MethodInfo GetMethodTarget(ValueWrapperG* handle)
+    internal static unsafe MethodInfo GetMethodTarget(MethodHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
         return (MethodInfo)gCHandle.Target;
     }
 
-    internal static unsafe MethodInfo GetMethodInfoTarget(ValueWrapperG* handle)
+    internal static unsafe MethodInfo GetMethodInfoTarget(MethodHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -897,7 +897,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperH* AllocModuleHandle(ValueWrapperH* handle)
+    internal static unsafe ModuleHandle* AllocModuleHandle(ModuleHandle* handle)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)handle = intPtr.ToInt64();
@@ -905,7 +905,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void FreeModuleHandle(ValueWrapperH* handle)
+    internal static unsafe void FreeModuleHandle(ModuleHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -914,7 +914,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperH* SetModuleTarget(ValueWrapperH* handle, Module pModule)
+    internal static unsafe ModuleHandle* SetModuleTarget(ModuleHandle* handle, Module pModule)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -922,7 +922,7 @@ internal partial class Module1
         return handle;
     }
 
-    internal static unsafe Module GetModuleTarget(ValueWrapperH* handle)
+    internal static unsafe Module GetModuleTarget(ModuleHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -948,7 +948,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperI* AllocParameterHandle(ValueWrapperI* handle)
+    internal static unsafe ParameterHandle* AllocParameterHandle(ParameterHandle* handle)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)handle = intPtr.ToInt64();
@@ -956,7 +956,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void FreeParameterHandle(ValueWrapperI* handle)
+    internal static unsafe void FreeParameterHandle(ParameterHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -965,7 +965,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperI* SetParameterTarget(ValueWrapperI* handle, ParameterInfo pParameterInfo)
+    internal static unsafe ParameterHandle* SetParameterTarget(ParameterHandle* handle, ParameterInfo pParameterInfo)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -973,7 +973,7 @@ internal partial class Module1
         return handle;
     }
 
-    internal static unsafe ParameterInfo GetParameterTarget(ValueWrapperI* handle)
+    internal static unsafe ParameterInfo GetParameterTarget(ParameterHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -999,7 +999,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperJ* AllocPropertyHandle(ValueWrapperJ* handle)
+    internal static unsafe PropertyHandle* AllocPropertyHandle(PropertyHandle* handle)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)handle = intPtr.ToInt64();
@@ -1007,7 +1007,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void FreePropertyHandle(ValueWrapperJ* handle)
+    internal static unsafe void FreePropertyHandle(PropertyHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -1016,7 +1016,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueWrapperJ* SetPropertyTarget(ValueWrapperJ* handle, PropertyInfo pPropertyInfo)
+    internal static unsafe PropertyHandle* SetPropertyTarget(PropertyHandle* handle, PropertyInfo pPropertyInfo)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -1024,7 +1024,7 @@ internal partial class Module1
         return handle;
     }
 
-    internal static unsafe PropertyInfo GetPropertyTarget(ValueWrapperJ* handle)
+    internal static unsafe PropertyInfo GetPropertyTarget(PropertyHandle* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;

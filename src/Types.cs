@@ -1,60 +1,60 @@
 // The native objects that the host's virtual machine holds, and the module's own call and
 // conversion records. An object has no managed fields: its first 8 bytes are the slot of the
-// GCHandle of its managed target, reached by casting its pointer to the ValueWrapper of that target.
+// GCHandle of its managed target, reached by casting its pointer to the handle type of that target.
 using System.Runtime.InteropServices;
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ValueWrapperA
+internal struct StringHandle
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ValueWrapperB
+internal struct StreamHandle
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ValueWrapperC
+internal struct InstanceHandle
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ValueWrapperD
+internal struct AssemblyHandle
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ValueWrapperE
+internal struct ConstructorHandle
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ValueWrapperF
+internal struct FieldHandle
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ValueWrapperG
+internal struct MethodHandle
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ValueWrapperH
+internal struct ModuleHandle
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ValueWrapperI
+internal struct ParameterHandle
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ValueWrapperJ
+internal struct PropertyHandle
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ValueWrapperK
+internal struct TypeHandle
 {
 }
 

@@ -74,7 +74,7 @@ public unsafe class CallTests
         Assert.Equal(0, bSpecial);
         Sample sample = new Sample("a", 1);
         Assert.Equal(20, Module1.ConvertObjectToVariant(sample, null, null, &nValue, &bSpecial));
-        Assert.Same(sample, Module1.GetInstanceTarget((ValueWrapperC*)nValue));
+        Assert.Same(sample, Module1.GetInstanceTarget((InstanceHandle*)nValue));
         Assert.Equal(1, bSpecial);
     }
 

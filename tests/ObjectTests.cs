@@ -34,7 +34,7 @@ public unsafe class ObjectTests
         List<string> names = new List<string>();
         for (int i = 0; i < Module1.GetTypeMethodCount(type); i++)
         {
-            names.Add(Module1.GetMethodTarget((ValueWrapperG*)Module1.GetMethodAt(type, i)).Name);
+            names.Add(Module1.GetMethodTarget((MethodHandle*)Module1.GetMethodAt(type, i)).Name);
         }
         Assert.Equal(typeof(Sample).GetMethods().Select(m => m.Name), names);
         Assert.Equal(3, names.Count(n => n == "Describe"));
@@ -56,7 +56,7 @@ public unsafe class ObjectTests
         Assert.Equal(1, Module1.AddSearchDirectory(finder, Host.Ansi("plugins")));
         Module1.AddDirectory(finder, root, true, false);
         Module1.AddSearchDirectory(finder, Host.Ansi("more"));
-        List<string> directories = (List<string>)Module1.GetInstanceTarget((ValueWrapperC*)finder);
+        List<string> directories = (List<string>)Module1.GetInstanceTarget((InstanceHandle*)finder);
         Assert.Equal(new[] { root, Path.Combine(root, "sub"), Path.GetFullPath("plugins"), Path.GetFullPath("more") }, directories);
         Directory.Delete(root, true);
     }
