@@ -58,7 +58,7 @@ internal static unsafe class Host
         // Registered after the module's start, so this runs after the module's own exit handler.
         AppDomain.CurrentDomain.ProcessExit += (sender, e) => Console.WriteLine("exit: appExitPending=" + Module1.appExitPending + " exitGuard=" + Module1.exitGuard + " activeDomainCount=" + Module1.activeDomainCount + " native=" + __native_startup_state + " primaryStartupDone=" + Module1.primaryStartupDone + " secondaryStartupDone=" + Module1.secondaryStartupDone);
 
-        CDotNetLoader* loader = Module1.ConstructDotNetLoader((CDotNetLoader*)@new(8uL));
+        CDotNetLoader* loader = Module1.ConstructDotNetLoader((CDotNetLoader*)@new((ulong)sizeof(CDotNetLoader)));
         CDotNetAssembly* assembly = (CDotNetAssembly*)Module1.LoadAssemblyByFileName(loader, Ansi(typeof(Host).Assembly.Location));
         Console.WriteLine("load Example.dll: " + Module1.GetAssemblyTarget((AssemblyHandle*)assembly).GetName().Name + "; load Missing.dll: " + (Module1.LoadAssemblyByFileName(loader, Ansi("Missing.dll")) == null ? "null" : "loaded"));
 
@@ -114,7 +114,7 @@ internal static unsafe class Host
         CDotNetInstance* other = (CDotNetInstance*)value;
         Console.WriteLine("compare Ada/Ada: " + Module1.CompareInstances(null, (IDotNetInstance*)first, (IDotNetInstance*)same) + "; Ada/Bob: " + Module1.CompareInstances(null, (IDotNetInstance*)first, (IDotNetInstance*)other));
 
-        CDotNetFinder* finder = Module1.ConstructDotNetFinder((CDotNetFinder*)@new(8uL));
+        CDotNetFinder* finder = Module1.ConstructDotNetFinder((CDotNetFinder*)@new((ulong)sizeof(CDotNetFinder)));
         Module1.AddSearchDirectory(finder, Ansi("plugins"));
         Console.WriteLine("search directories: " + string.Join(", ", (List<string>)Module1.GetInstanceTarget((InstanceHandle*)finder)));
 

@@ -241,7 +241,7 @@ internal partial class Module1
                     *(long*)pVal = ((TimeSpan)pObject).Ticks;
                     return 27;
                 }
-                CDotNetInstance* instance = (CDotNetInstance*)@new(8uL);
+                CDotNetInstance* instance = (CDotNetInstance*)@new((ulong)sizeof(CDotNetInstance));
                 SetInstanceTarget(AllocInstanceHandle((InstanceHandle*)instance), pObject);
                 *(long*)pVal = (long)instance;
                 *pbSpecial = 1;

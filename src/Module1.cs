@@ -470,10 +470,9 @@ internal partial class Module1
         {
             return null;
         }
-        // The 48 bytes must match the native size of CDotNetType. The flag makes the finally
-        // delete the block only when the constructor throws, and an allocation that returns null
-        // simply gives null.
-        CDotNetType* ptr = (CDotNetType*)@new(48uL);
+        // The flag makes the finally delete the block only when the constructor throws, and an
+        // allocation that returns null simply gives null.
+        CDotNetType* ptr = (CDotNetType*)@new((ulong)sizeof(CDotNetType));
         bool flag = false;
         try
         {
@@ -791,7 +790,7 @@ internal partial class Module1
         {
             return null;
         }
-        CDotNetAssembly* ptr = (CDotNetAssembly*)@new(8uL);
+        CDotNetAssembly* ptr = (CDotNetAssembly*)@new((ulong)sizeof(CDotNetAssembly));
         SetAssemblyTarget(AllocAssemblyHandle((AssemblyHandle*)ptr), GetLoadedAssembly((AssemblyHandle*)loader));
         return (IDotNetAssembly*)ptr;
     }
@@ -1040,8 +1039,8 @@ internal partial class Module1
     {
         MethodInfo[] rawMethodCache = GetMethodCache(dotNetType);
         // nIndex is not range checked. An index outside the cache throws IndexOutOfRangeException,
-        // and the finally then frees the 56-byte block.
-        CDotNetMethod* ptr = (CDotNetMethod*)@new(56uL);
+        // and the finally then frees the block.
+        CDotNetMethod* ptr = (CDotNetMethod*)@new((ulong)sizeof(CDotNetMethod));
         bool flag = false;
         try
         {

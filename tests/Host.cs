@@ -65,7 +65,7 @@ internal static unsafe class Host
 
     internal static CDotNetAssembly* LoadTests()
     {
-        CDotNetLoader* loader = Module1.ConstructDotNetLoader((CDotNetLoader*)CRuntime.@new(8uL));
+        CDotNetLoader* loader = Module1.ConstructDotNetLoader((CDotNetLoader*)CRuntime.@new((ulong)sizeof(CDotNetLoader)));
         return (CDotNetAssembly*)Module1.LoadAssemblyByFileName(loader, Ansi(typeof(Host).Assembly.Location));
     }
 

@@ -10,7 +10,7 @@ public unsafe class ObjectTests
     public void AnAssemblyLoadsByFileNameAndAMissingOrForeignFileDoesNot()
     {
         Assert.Equal(1, Module1.HasTypeName(Host.LoadTests(), Host.Ansi("Sample")));
-        CDotNetLoader* loader = Module1.ConstructDotNetLoader((CDotNetLoader*)CRuntime.@new(8uL));
+        CDotNetLoader* loader = Module1.ConstructDotNetLoader((CDotNetLoader*)CRuntime.@new((ulong)sizeof(CDotNetLoader)));
         Assert.Equal(0, Module1.TryLoadFullPath(loader, Host.Ansi("missing.dll")));
         Assert.Equal(0, Module1.TryLoadFullPath(loader, Host.Ansi(Path.Combine(AppContext.BaseDirectory, "Tests.deps.json"))));
         Assert.True(Module1.LoadAssemblyByFileName(loader, Host.Ansi("missing.dll")) == null);
@@ -52,7 +52,7 @@ public unsafe class ObjectTests
     {
         string root = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.Combine(root, "sub"));
-        CDotNetFinder* finder = Module1.ConstructDotNetFinder((CDotNetFinder*)CRuntime.@new(8uL));
+        CDotNetFinder* finder = Module1.ConstructDotNetFinder((CDotNetFinder*)CRuntime.@new((ulong)sizeof(CDotNetFinder)));
         Assert.Equal(1, Module1.AddSearchDirectory(finder, Host.Ansi("plugins")));
         Module1.AddDirectory(finder, root, true, false);
         Module1.AddSearchDirectory(finder, Host.Ansi("more"));
