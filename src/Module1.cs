@@ -112,9 +112,9 @@ internal partial class Module1
         }
         // Decrement before the callback, and keep the result, so that only the last domain to
         // leave releases the destructor semaphore, and it does so after its own callback has run.
-        bool flag = Interlocked.Decrement(ref activeDomainCount) == 0;
+        bool bLastDomain = Interlocked.Decrement(ref activeDomainCount) == 0;
         _app_exit_callback();
-        if (flag)
+        if (bLastDomain)
         {
             ReleaseDestructorSemaphore();
         }
@@ -129,9 +129,9 @@ internal partial class Module1
             // This mirrors OnAppDomainExit: the last active domain releases the destructor
             // semaphore. Any exception raised here is reported together with the one that caused
             // the failure, and is not rethrown.
-            bool flag = Interlocked.Decrement(ref activeDomainCount) == 0;
+            bool bLastDomain = Interlocked.Decrement(ref activeDomainCount) == 0;
             InvokeAppExitCallback();
-            if (flag)
+            if (bLastDomain)
             {
                 ReleaseDestructorSemaphore();
             }
@@ -153,7 +153,7 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     internal static unsafe void RunGuardedEntry(LanguageSupport* support)
     {
-        bool flag = false;
+        bool bIncremented = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
@@ -165,28 +165,28 @@ internal partial class Module1
             finally
             {
                 // The increment sits in the finally of an empty try inside a constrained region,
-                // so a thread abort cannot land between the increment and setting flag. Without
-                // this the count could be raised with nothing to undo it.
+                // so a thread abort cannot land between the increment and setting bIncremented.
+                // Without this the count could be raised with nothing to undo it.
                 Interlocked.Increment(ref activeDomainCount);
-                flag = true;
+                bIncremented = true;
             }
-            // If registration throws, the handlers below use flag to undo the increment through
-            // HandleExitFailure before reporting the failure.
+            // If registration throws, the handlers below use bIncremented to undo the increment
+            // through HandleExitFailure before reporting the failure.
             RegisterExitHandler(support);
         }
-        catch (Exception resumeAfter)
+        catch (Exception ex)
         {
-            if (flag)
+            if (bIncremented)
             {
-                HandleExitFailure(support, resumeAfter);
+                HandleExitFailure(support, ex);
             }
             // The handle message was set to the load failure text before anything that can throw,
             // so the report always has a message.
-            ReportStartupFailure(GetHandleMessage((StringHandle*)support), resumeAfter);
+            ReportStartupFailure(GetHandleMessage((StringHandle*)support), ex);
         }
         catch
         {
-            if (flag)
+            if (bIncremented)
             {
                 HandleExitFailure(support, null);
             }
@@ -233,14 +233,12 @@ internal partial class Module1
 
     internal static unsafe void WriteAssemblyPath(Assembly pCallingAssembly, CTString* clstrPath)
     {
-        string interopValue = pCallingAssembly.Location;
-        WriteManagedString(clstrPath, interopValue);
+        WriteManagedString(clstrPath, pCallingAssembly.Location);
     }
 
     internal static unsafe void WriteExceptionText(CTString* pclWLError, Exception pEx)
     {
-        string interopValue = pEx.ToString();
-        WriteManagedString(pclWLError, interopValue);
+        WriteManagedString(pclWLError, pEx.ToString());
     }
 
     internal static unsafe ushort WriteDecimal(void* pVal, decimal stDecimal, IVMExterne* piVM)
@@ -279,17 +277,15 @@ internal partial class Module1
         // are replaced. A null string gives a zero pointer.
         sbyte* ptr = (sbyte*)Marshal.StringToHGlobalAnsi(clIn).ToPointer();
         AssignCTString(clOut, ptr);
-        IntPtr hglobal = new IntPtr(ptr);
         // The buffer is freed right after the assignment, so the CTString must not keep a pointer
         // into it.
-        Marshal.FreeHGlobal(hglobal);
+        Marshal.FreeHGlobal(new IntPtr(ptr));
     }
 
     internal static unsafe string ReadAnsiString(sbyte* pszIn)
     {
         // A null pointer gives a null string.
-        IntPtr ptr = new IntPtr(pszIn);
-        return Marshal.PtrToStringAnsi(ptr);
+        return Marshal.PtrToStringAnsi(new IntPtr(pszIn));
     }
 
     /// <summary>
@@ -470,28 +466,28 @@ internal partial class Module1
         {
             return null;
         }
-        // The flag makes the finally delete the block only when the constructor throws, and an
-        // allocation that returns null simply gives null.
+        // bConstructed makes the finally delete the block only when the constructor throws, and
+        // an allocation that returns null simply gives null.
         CDotNetType* ptr = (CDotNetType*)@new((ulong)sizeof(CDotNetType));
-        bool flag = false;
+        bool bConstructed = false;
         try
         {
             CDotNetType* result;
             if (ptr != null)
             {
                 result = ConstructDotNetType(ptr, type);
-                flag = true;
+                bConstructed = true;
             }
             else
             {
                 result = null;
-                flag = true;
+                bConstructed = true;
             }
             return result;
         }
         finally
         {
-            if (!flag)
+            if (!bConstructed)
             {
                 delete(ptr);
             }
@@ -1037,29 +1033,29 @@ internal partial class Module1
 
     internal static unsafe IDotNetMethod* GetMethodAt(CDotNetType* dotNetType, int nIndex)
     {
-        MethodInfo[] rawMethodCache = GetMethodCache(dotNetType);
+        MethodInfo[] methodCache = GetMethodCache(dotNetType);
         // nIndex is not range checked. An index outside the cache throws IndexOutOfRangeException,
         // and the finally then frees the block.
         CDotNetMethod* ptr = (CDotNetMethod*)@new((ulong)sizeof(CDotNetMethod));
-        bool flag = false;
+        bool bConstructed = false;
         try
         {
             CDotNetMethod* result;
             if (ptr != null)
             {
-                result = ConstructDotNetMethod(ptr, rawMethodCache[nIndex]);
-                flag = true;
+                result = ConstructDotNetMethod(ptr, methodCache[nIndex]);
+                bConstructed = true;
             }
             else
             {
                 result = null;
-                flag = true;
+                bConstructed = true;
             }
             return (IDotNetMethod*)result;
         }
         finally
         {
-            if (!flag)
+            if (!bConstructed)
             {
                 delete(ptr);
             }
@@ -1088,17 +1084,16 @@ internal partial class Module1
 
     internal static unsafe object InvokeConstructorInfo(CDotNetType* dotNetType, ConstructorInfo pclConstructorInfo, CSLevel* pclPile, int nNbParamPile, STOperationDotNet* pstOperation)
     {
-        ParameterInfo[] parameters = pclConstructorInfo.GetParameters();
-        object[] parameters2 = ConvertStackParameters(pclPile, nNbParamPile, parameters, pstOperation);
+        object[] arguments = ConvertStackParameters(pclPile, nNbParamPile, pclConstructorInfo.GetParameters(), pstOperation);
         // A null array when arguments were passed means the conversion failed, and that gives
         // null. With zero arguments a null array is passed to Invoke as an empty argument list.
-        if (nNbParamPile > 0 && parameters2 == null)
+        if (nNbParamPile > 0 && arguments == null)
         {
             return null;
         }
         // Exceptions thrown by the constructor reach the caller wrapped in
         // TargetInvocationException.
-        return pclConstructorInfo.Invoke(parameters2);
+        return pclConstructorInfo.Invoke(arguments);
     }
 
     internal static unsafe object CreateInstanceFromStack(CDotNetType* dotNetType, CSLevel* pclPile, int nNbParamPile, STOperationDotNet* pstOperation)
